@@ -3,6 +3,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using InstantSoftphone;
 
 namespace PlayerNM
 {
@@ -307,7 +308,7 @@ namespace PlayerNM
                     {
                         if (System.IO.File.Exists(cD[1]))
                         {
-                            LoadProjectFile(cD[1], false);
+                            LoadProjectFile(cD[1], false, true);
                             try
                             {
                                 System.IO.File.Delete(cD[1]);
@@ -720,7 +721,7 @@ namespace PlayerNM
             return false;
         }
 
-        private void LoadProjectFile(string file_name, bool restart)
+        private void LoadProjectFile(string file_name, bool restart, bool delete_file = false)
         {
             try
             {
@@ -770,7 +771,11 @@ namespace PlayerNM
                             System.Windows.Forms.MessageBox.Show("Project imported successfully!");
                             System.Windows.Forms.Application.Restart();
                         }
-                        else Environment.Exit(0);
+                        else
+                        {
+                            if (delete_file) System.IO.File.Delete(file_name);
+                            Environment.Exit(0);
+                        }
                     }
                     else
                     {

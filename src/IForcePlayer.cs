@@ -1,0 +1,6 @@
+namespace PlayerNM
+{
+    public class IForcePlayer : AxShockwaveFlashObjects.AxShockwaveFlash
+    {
+    }
+}
