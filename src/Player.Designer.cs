@@ -338,8 +338,7 @@ namespace PlayerNM
             {
                 displayNotifyMsg("********INITIALIZING INTERCOM***********");
                 InitializeSipVariablesSipek();
-                SIPRegisterSipek();
-                sip_initialized = true;
+                sip_initialized = SIPRegisterSipek();
             }
         }
 
@@ -459,6 +458,7 @@ namespace PlayerNM
                     cal_swf +=  System.IO.Path.DirectorySeparatorChar + "Calendario.swf";
                     System.IO.FileInfo info = new System.IO.FileInfo(cal_swf);
                     System.IO.FileStream fileOutputStream = info.OpenWrite();
+                    fileOutputStream.SetLength(0);
                     System.IO.Stream stream = assembly.GetManifestResourceStream(name);
 
                     byte[] buffer = new byte[4096];
@@ -477,6 +477,7 @@ namespace PlayerNM
                     string bas = System.Windows.Forms.Application.StartupPath + System.IO.Path.DirectorySeparatorChar + "base";
                     System.IO.FileInfo info = new System.IO.FileInfo(bas);
                     System.IO.FileStream fileOutputStream = info.OpenWrite();
+                    fileOutputStream.SetLength(0);
                     System.IO.Stream stream = assembly.GetManifestResourceStream(name);
 
                     byte[] buffer = new byte[4096];
@@ -761,6 +762,11 @@ namespace PlayerNM
                             attempt++;
                             zfile.Password = "<ZIP_PASSWORD_ALT>";
                         }
+                        catch
+                        {
+                            zfile.Dispose();
+                            throw;
+                        }
                     }
                     zfile.Dispose();
 
@@ -937,14 +943,14 @@ namespace PlayerNM
         {
             try
             {
-                bool isRegistered = false;
-
                 phone.RunSip(register);
                 phone.setRingtone(ringtone_opt);
-                return isRegistered;
+                return true;
             }
             catch (Exception e)
             {
+                displayNotifyMsg("Intercom start failed: " + e.Message);
+                phone.StopSip();
                 return false;
             }
         }
