@@ -37,7 +37,7 @@ namespace PlayerNM
         {
             this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Player));
-            this.Flash = new IForcePlayer();
+            this.Flash = new AxShockwaveFlashObjects.AxShockwaveFlash();
             this.timerCall = new System.Windows.Forms.Timer(this.components);
             this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
             this.button1 = new System.Windows.Forms.Button();
@@ -145,7 +145,7 @@ namespace PlayerNM
 
         #endregion
 
-        private IForcePlayer Flash;
+        private AxShockwaveFlashObjects.AxShockwaveFlash Flash;
         public static string localDir_old = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\ErgoPlayer";
         public static string localDir = System.IO.Directory.GetParent(System.Reflection.Assembly.GetExecutingAssembly().Location).FullName + System.IO.Path.DirectorySeparatorChar + "Configuration";
         private bool first_time = false;

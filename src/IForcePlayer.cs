@@ -1,6 +1,0 @@
-namespace PlayerNM
-{
-    public class IForcePlayer : AxShockwaveFlashObjects.AxShockwaveFlash
-    {
-    }
-}
