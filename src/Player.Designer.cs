@@ -223,7 +223,7 @@ namespace PlayerNM
         public static ACCOUNT_SETTINGS m_sipAccount;
         #endregion
 
-        public Player(string[] cD)
+        public Player(string[] args)
         {
             hThisWnd = GetForegroundWindow();
 
@@ -237,9 +237,9 @@ namespace PlayerNM
             LicCore();
   
             cntDebugShell = new ConnectionDebug();
-            if (cD!=null)
+            if (args!=null)
             {
-                if (cD.Length == 0)
+                if (args.Length == 0)
                 {
                     FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
                 }
@@ -280,9 +280,9 @@ namespace PlayerNM
                 }
             }
             
-            if (cD.Length > 0)	
+            if (args.Length > 0)	
             {
-                if (cD[0] == "reload")
+                if (args[0] == "reload")
                 {
                     if (System.IO.Directory.Exists(localDir))
                         System.IO.Directory.Delete(localDir, true);
@@ -291,27 +291,27 @@ namespace PlayerNM
                     return;
                 }
 
-                if (cD[0] == "load")
+                if (args[0] == "load")
                 {
-                    if (cD.Length > 1)
+                    if (args.Length > 1)
                     {
-                        if (System.IO.File.Exists(cD[1]))
+                        if (System.IO.File.Exists(args[1]))
                         {
-                            LoadProjectFile(cD[1], false);
+                            LoadProjectFile(args[1], false);
                         }
                     }
                 }
 
-                if (cD[0] == "load_d")
+                if (args[0] == "load_d")
                 {
-                    if (cD.Length > 1)
+                    if (args.Length > 1)
                     {
-                        if (System.IO.File.Exists(cD[1]))
+                        if (System.IO.File.Exists(args[1]))
                         {
-                            LoadProjectFile(cD[1], false, true);
+                            LoadProjectFile(args[1], false, true);
                             try
                             {
-                                System.IO.File.Delete(cD[1]);
+                                System.IO.File.Delete(args[1]);
                             }
                             catch (Exception ex)
                             {
