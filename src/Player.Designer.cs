@@ -179,7 +179,7 @@ namespace PlayerNM
         private bool use_sip = false;
         public int ringtone_opt = 0;
 
-        private string core_conf_dir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + 
+        private string core_conf_path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + 
                                         System.IO.Path.DirectorySeparatorChar + "ElriVex" + 
                                         System.IO.Path.DirectorySeparatorChar + "ElrivexCore" + 
                                         System.IO.Path.DirectorySeparatorChar + "CoreConfigurator.exe";
@@ -575,7 +575,7 @@ namespace PlayerNM
                     return null;
                 
                 case "close_app":
-                    if (System.IO.File.Exists(core_conf_dir))
+                    if (System.IO.File.Exists(core_conf_path))
                     {
                         OpenCoreConfigurator();
                         return null;
@@ -587,10 +587,6 @@ namespace PlayerNM
                     return null;
                 // Check if Player can successfully open CoreConfigurator
                 case "FROM_UI_checkSettings":
-                    string core_conf_path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) +
-                                            System.IO.Path.DirectorySeparatorChar + "ElriVex" +
-                                            System.IO.Path.DirectorySeparatorChar + "ElrivexCore" +
-                                            System.IO.Path.DirectorySeparatorChar + "CoreConfigurator.exe";
                     return System.IO.File.Exists(core_conf_path);
                 default:
                     return null;
@@ -614,7 +610,7 @@ namespace PlayerNM
 
         private void OpenCoreConfigurator()
         {
-            System.Diagnostics.Process process = this.get_process("CoreConfigurator", core_conf_dir);
+            System.Diagnostics.Process process = this.get_process("CoreConfigurator", core_conf_path);
             if (process != null)
             {
                 if (process.Responding)
@@ -638,10 +634,10 @@ namespace PlayerNM
         {
             try
             {
-                if (System.IO.File.Exists(core_conf_dir))
+                if (System.IO.File.Exists(core_conf_path))
                 {
                     System.Diagnostics.Process process = new System.Diagnostics.Process();
-                    process.StartInfo.FileName = core_conf_dir;
+                    process.StartInfo.FileName = core_conf_path;
                     process.StartInfo.UseShellExecute = true;
                     process.Start();
                 }
@@ -695,7 +691,7 @@ namespace PlayerNM
                 if (LoadProject()) return localDir;
                 else
                 {
-                    if (System.IO.File.Exists(core_conf_dir))
+                    if (System.IO.File.Exists(core_conf_path))
                     {
                         OpenCoreConfigurator();
                     }
