@@ -407,8 +407,8 @@ namespace PlayerNM
             #endregion
 
             Size sz = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size; //NB uso primary x escluderae schermo interno notebook (se ext monitor)
-            double best_ratio = (double)(4.0 / 3.0);
-            real_ratio = (double)sz.Width / (double)sz.Height;
+            double best_ratio = 4.0 / 3.0;
+            real_ratio = (double)sz.Width / sz.Height;
 
             if (full_screen)
             {
@@ -535,7 +535,7 @@ namespace PlayerNM
                     if (phone != null)
                     {
                         phone.HangUpLastCall();
-                        phone.CallNumber(((object[])e.FunctionCall.Arguments)[0].ToString());
+                        phone.CallNumber(e.FunctionCall.Arguments[0].ToString());
                         timerCall.Start();
                     }
                     return null;
@@ -557,17 +557,17 @@ namespace PlayerNM
                     return null;
 
                 case "FROM_UI_Execute_MS_Command":
-                    if (((object[])e.FunctionCall.Arguments).Length >= 1)
+                    if (e.FunctionCall.Arguments.Length >= 1)
                     {
-                        string fn = System.Uri.UnescapeDataString(((object[])e.FunctionCall.Arguments)[0].ToString());
+                        string fn = System.Uri.UnescapeDataString(e.FunctionCall.Arguments[0].ToString());
 
                         System.Diagnostics.Process process = new System.Diagnostics.Process();
 
                         // Configure the process using the StartInfo properties.
                         process.StartInfo.FileName = fn;
-                        if (((object[])e.FunctionCall.Arguments).Length >=2)
-                            if (((object[])e.FunctionCall.Arguments)[1] != null)
-                                process.StartInfo.Arguments = System.Uri.UnescapeDataString(((object[])e.FunctionCall.Arguments)[1].ToString());
+                        if (e.FunctionCall.Arguments.Length >=2)
+                            if (e.FunctionCall.Arguments[1] != null)
+                                process.StartInfo.Arguments = System.Uri.UnescapeDataString(e.FunctionCall.Arguments[1].ToString());
                             
                         process.StartInfo.UseShellExecute = true;
                         process.Start();
