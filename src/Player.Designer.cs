@@ -463,7 +463,7 @@ namespace PlayerNM
 
                     byte[] buffer = new byte[4096];
                     int read;
-                    while ((read = stream.Read(buffer, 0, 4096)) > 0)
+                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         fileOutputStream.Write(buffer, 0, read);
                     }
@@ -482,14 +482,14 @@ namespace PlayerNM
 
                     byte[] buffer = new byte[4096];
                     int read;
-                    while ((read = stream.Read(buffer, 0, 4096)) > 0)
+                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         fileOutputStream.Write(buffer, 0, read);
                     }
 
                     fileOutputStream.Close();
                     stream.Close();
-                    System.IO.File.SetAttributes(System.Windows.Forms.Application.StartupPath + System.IO.Path.DirectorySeparatorChar + "base", System.IO.FileAttributes.Hidden);
+                    System.IO.File.SetAttributes(bas, System.IO.FileAttributes.Hidden);
                 }
             }
         }
